@@ -374,8 +374,8 @@ namespace main {
 
             foreach (string filename in Directory.GetFiles(NxPath.LOG_PATH)) {
                 if (filename.Contains("-")){
-                    // Only the base name prefix is removed, so date still holds the directory part
-                    // of the path when compared.
+                    // LOG_FILENAME holds the directory part in the form GetFiles returns, so only the
+                    // date suffix is left to compare.
                     string date = filename.Replace(NxPath.LOG_FILENAME + "-", "");
 
                     if (date.CompareTo(targetDate) < 0) {
