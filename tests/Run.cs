@@ -27,7 +27,7 @@ namespace tests {
         public Run(string config)
         {
             Directory.CreateDirectory(Dir);
-            File.WriteAllText(Path.Combine(Dir, "config.txt"), config);
+            File.WriteAllText(PathOf("config.txt"), config);
         }
 
         public string Output { get { lock (output) return output.ToString(); } }
