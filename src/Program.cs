@@ -290,15 +290,13 @@ namespace main {
                         ipWithPrefix = HostnameToIp(ipWithPrefix);
                     }
 
-                    // A value still not IPv4 is sent as it stands unless it ends in $.
+                    // A value still not IPv4 is skipped.
                     if (!Lib.IsValidIPv4(ipWithPrefix)) {
                         log.InfoFormat("Program.ReadNetSession, Not a valid IP address, {0}.", ipWithPrefix);
-                        if (ipWithPrefix.EndsWith("$")){
-                            continue;
-                        }
+                        continue;
                     }
 
-                    if (uname.ToLower() == "administrator") {
+                    if (cfg.excludeAdmin && uname.ToLower() == "administrator") {
                         log.InfoFormat("EventMon.readEvent, We exclude administrator, {0}.", ipWithPrefix);
                         continue;
                     }

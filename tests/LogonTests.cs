@@ -55,11 +55,11 @@ namespace tests {
         }
 
         [Fact]
-        public void NetSessionSkipsComputersAdministratorAndRowsSeenInTheMinute()
+        public void NetSessionSkipsComputersNonIPv4AddressesAdministratorAndRowsSeenInTheMinute()
         {
             Run.WaitClearOfMinuteTurn(25);
-            using (var run = new Run("servers=127.0.0.1\nexcludeAdmin=false\nrefreshSession=false\n")) {
-                File.WriteAllText(run.PathOf("sessions.txt"), "127.0.0.6 PC1$\n127.0.0.8 Administrator\n127.0.0.7 bob\n");
+            using (var run = new Run("servers=127.0.0.1\nexcludeAdmin=true\nrefreshSession=false\n")) {
+                File.WriteAllText(run.PathOf("sessions.txt"), "127.0.0.6 PC1$\n::1 dave\n127.0.0.8 Administrator\n127.0.0.7 bob\n");
                 run.Listen();
                 run.Start();
                 // the second poll, 5 s after the first
