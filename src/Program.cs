@@ -349,9 +349,7 @@ namespace main {
                 Thread.Sleep(60000);
 
                 // Works on a copy so the lock is not held across the network sends below.
-                var copyIpMap = this.copyIpMap();
-
-                foreach (var pair in copyIpMap) {
+                foreach (var pair in copyIpMap()) {
                     string ip = pair.Key;
                     string uname = pair.Value;
 
@@ -410,17 +408,17 @@ namespace main {
             deleteOldLogFiles();
             log.Info(cfg.ToString());
 
-            new Thread(new ThreadStart(StartMyServer)).Start();
+            new Thread(StartMyServer).Start();
             log.InfoFormat("Program._main, MyServer started. Port = {0}.", Global.MY_PORT);
 
-            new Thread(new ThreadStart(ReadEventLog)).Start();
+            new Thread(ReadEventLog).Start();
             log.InfoFormat("Program._main, ReadEventLog started.");
 
-            new Thread(new ThreadStart(ReadNetSession)).Start();
+            new Thread(ReadNetSession).Start();
             log.InfoFormat("Program._main, ReadNetSession started.");
 
             if (cfg.refreshSession) {
-                new Thread(new ThreadStart(RefreshSession)).Start();
+                new Thread(RefreshSession).Start();
                 log.InfoFormat("Program._main, RefreshSession started.");
             }
 
