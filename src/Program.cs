@@ -166,7 +166,7 @@ namespace main {
         private void ReadEventLog()
         {
             try {
-                var wel = new EventLogMonitor("Security", (entry) => {
+                var monitor = new EventLogMonitor("Security", (entry) => {
                     // Only the successful-logon entry id is handled; every other security entry is
                     // ignored.
                     if (entry.InstanceId != 4624)
@@ -256,14 +256,14 @@ namespace main {
             while (true) {
                 var output = RunNetSession();
                 foreach (var line in output.Split('\n')) {
-                    string line2 = line.Trim();
+                    string trimmedLine = line.Trim();
 
                     // Skips the header and status lines of the command output that contain the
                     // word session.
-                    if (line2.Contains("session")) 
+                    if (trimmedLine.Contains("session")) 
                         continue;
 
-                    string[] cols = Regex.Split(line2, @"\s+");
+                    string[] cols = Regex.Split(trimmedLine, @"\s+");
 
                     if (cols.Length < 2)
                         continue;
