@@ -10,7 +10,6 @@ using System.Text.RegularExpressions;
 using System.Diagnostics;
 
 using log4net;
-using log4net.Config;
 
 using NordazaLib;
 
